@@ -55,7 +55,8 @@ namespace Monitor_Sistema_Tandas
                 
                 // Asignar eventos
                 Resize += Form1_Resize;
-                Load += Form1_Load;
+                // En Shown y no en Load: cambiar ShowInTaskbar antes de mostrar la ventana la recrea (en Mono se cuelga o repite Load)
+                Shown += Form1_Load;
             }
             catch (Exception ex)
             {
