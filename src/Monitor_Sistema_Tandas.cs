@@ -606,6 +606,7 @@ namespace Monitor_Sistema_Tandas
             if (!components.Components.OfType<NotifyIcon>().Any())
             {
                 NotifyIcon trayIcon = new NotifyIcon(components);
+                components.Add(trayIcon); // Mono no lo agrega al contenedor en el constructor
                 
                 if (this.Icon != null)
                 {
