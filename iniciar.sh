@@ -30,6 +30,6 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 if [ "${1:-}" = "--pruebas" ]; then
-    exec dotnet test tests -c Release
+    exec dotnet test tests -c Release --blame-hang-timeout 2m
 fi
 exec mono bin/Release/net48/Monitor_Sistema_Tandas.exe "$@"
