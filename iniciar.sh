@@ -5,7 +5,7 @@ set -eu
 cd "$(dirname "$0")"
 
 # Paquetes de Debian que faltan: Mono, el escritorio virtual Xvfb y jwm, un gestor de ventanas con bandeja
-faltan=$(for p in mono-devel xvfb jwm; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+faltan=$(for p in mono-devel xvfb jwm; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || echo "$p"; done)
 if [ -n "$faltan" ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends $faltan
