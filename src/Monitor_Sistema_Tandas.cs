@@ -204,7 +204,7 @@ namespace Monitor_Sistema_Tandas
 
                     try
                     {
-                        Process.Start(proceso.Value);
+                        Process.Start(proceso.Value)?.Dispose();
                         string reinicioMensaje = $"Proceso {proceso.Key} reiniciado automáticamente";
                         RegistrarLog(reinicioMensaje);
                         AgregarEventoAlHistorial(proceso.Key, "Reiniciado", "Reiniciado automáticamente");
@@ -221,7 +221,7 @@ namespace Monitor_Sistema_Tandas
                 {
                     try
                     {
-                        Process.Start(proceso.Value);
+                        Process.Start(proceso.Value)?.Dispose();
                         string inicioMensaje = $"Proceso {proceso.Key} iniciado automáticamente";
                         RegistrarLog(inicioMensaje);
                         AgregarEventoAlHistorial(proceso.Key, "Iniciado", "Iniciado automáticamente");
@@ -247,6 +247,7 @@ namespace Monitor_Sistema_Tandas
         private bool EstaProcesoEjecutando(string nombreProceso)
         {
             Process[] procesosEncontrados = Process.GetProcessesByName(nombreProceso);
+            foreach (Process encontrado in procesosEncontrados) encontrado.Dispose();
             return procesosEncontrados.Length > 0;
         }
 
