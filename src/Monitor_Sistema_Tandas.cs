@@ -17,6 +17,7 @@ namespace Monitor_Sistema_Tandas
         private Dictionary<string, string> procesos; // Diccionario para almacenar procesos y sus rutas
         private string logFilePath; // Ruta al archivo de log
         private Dictionary<string, bool> estadosProcesosAnterior; // Para detectar cambios en el estado
+        private Font fuenteNegrita; // Fuente en negrita de la lista de procesos, creada una sola vez
 
         // Componentes de la interfaz
         private Label lblTitulo;
@@ -158,6 +159,7 @@ namespace Monitor_Sistema_Tandas
             if (lvProcesos == null) return;
             
             lvProcesos.Items.Clear();
+            if (fuenteNegrita == null) fuenteNegrita = new Font(lvProcesos.Font, FontStyle.Bold);
 
             foreach (var proceso in procesos)
             {
@@ -170,8 +172,7 @@ namespace Monitor_Sistema_Tandas
                 ListViewItem.ListViewSubItem subItemEstado = 
                     new ListViewItem.ListViewSubItem(item, estaEjecutando ? "En Ejecución" : "Detenido");
                 subItemEstado.ForeColor = estaEjecutando ? Color.Green : Color.Red;
-                subItemEstado.Font = new Font(lvProcesos.Font, 
-                    estaEjecutando ? FontStyle.Bold : FontStyle.Regular);
+                subItemEstado.Font = estaEjecutando ? fuenteNegrita : lvProcesos.Font;
                 item.SubItems.Add(subItemEstado);
                 
                 // Subitem para la ruta
@@ -181,7 +182,7 @@ namespace Monitor_Sistema_Tandas
                 
                 // Color de fondo para todo el ítem
                 item.ForeColor = estaEjecutando ? Color.Green : Color.Red;
-                item.Font = new Font(lvProcesos.Font, FontStyle.Bold);
+                item.Font = fuenteNegrita;
 
                 lvProcesos.Items.Add(item);
             }
