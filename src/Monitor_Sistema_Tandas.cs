@@ -466,9 +466,12 @@ namespace Monitor_Sistema_Tandas
             promptDialog.Controls.Add(btnAceptar);
             promptDialog.AcceptButton = btnAceptar;
             
-            if (promptDialog.ShowDialog() == DialogResult.OK)
+            using (promptDialog)
             {
-                return txtContraseña.Text;
+                if (promptDialog.ShowDialog() == DialogResult.OK)
+                {
+                    return txtContraseña.Text;
+                }
             }
             
             return String.Empty;
