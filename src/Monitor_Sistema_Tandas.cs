@@ -259,6 +259,9 @@ namespace Monitor_Sistema_Tandas
                 string timestamp = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}";
                 string logEntry = $"{timestamp} - {mensaje}";
 
+                // El archivo del día en que se escribe, aunque el programa siga en ejecución pasada la medianoche
+                logFilePath = Path.Combine(Path.GetDirectoryName(logFilePath), $"monitor_log_{DateTime.Now:yyyy-MM-dd}.txt");
+
                 // Escribir en el archivo de log
                 File.AppendAllText(logFilePath, logEntry + Environment.NewLine);
             }
