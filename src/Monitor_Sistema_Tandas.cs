@@ -57,7 +57,7 @@ namespace Monitor_Sistema_Tandas
                 // Asignar eventos
                 Resize += Form1_Resize;
                 // En Shown y no en Load: cambiar ShowInTaskbar antes de mostrar la ventana la recrea (en Mono se cuelga o repite Load)
-                Shown += Form1_Load;
+                Shown += Form1_Shown;
             }
             catch (Exception ex)
             {
@@ -66,7 +66,7 @@ namespace Monitor_Sistema_Tandas
             }
         }
         
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form1_Shown(object sender, EventArgs e)
         {
             try
             {
