@@ -930,7 +930,6 @@ namespace Monitor_Sistema_Tandas
             splitContainer.Panel1.ResumeLayout(false);
             splitContainer.Panel2.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)splitContainer).EndInit();
-            splitContainer.EndInit();
             gbHistorial.ResumeLayout(false);
             ResumeLayout(false);
         }
