@@ -14,9 +14,12 @@ fi
 dotnet build -c Release
 
 # Sustitutos de los reproductores, en las rutas que Mono da a C:\EXITOSA y C:\karibeña
+# (una sola vez: reemplazarlos con los reproductores en ejecución haría que el Monitor no los reconociera)
 mkdir -p /EXITOSA /karibeña
-gcc -O2 -o /EXITOSA/reproductorex.exe stubs/reproductor.c
-cp /EXITOSA/reproductorex.exe /karibeña/reproductork.exe
+if [ ! -e /karibeña/reproductork.exe ]; then
+    gcc -O2 -o /EXITOSA/reproductorex.exe stubs/reproductor.c
+    cp /EXITOSA/reproductorex.exe /karibeña/reproductork.exe
+fi
 
 # La clave Run que el registro de Windows siempre tiene
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
