@@ -180,7 +180,7 @@ namespace Monitor_Sistema_Tandas
                     new ListViewItem.ListViewSubItem(item, proceso.Value);
                 item.SubItems.Add(subItemRuta);
                 
-                // Color de fondo para todo el ítem
+                // Color del texto para todo el ítem
                 item.ForeColor = estaEjecutando ? Color.Green : Color.Red;
                 item.Font = fuenteNegrita;
 
